@@ -24,7 +24,7 @@ namespace IBU4
         public string ipbf = System.Environment.GetFolderPath(
         System.Environment.SpecialFolder.Personal) + "\\iPhone Backup"; //iPhone Backup Folder
         public string temp = System.Environment.GetFolderPath(
-        System.Environment.SpecialFolder.Personal) + "\\iPhone Backup"; //iPhone Backup Folder
+        System.Environment.SpecialFolder.Personal) + "\\iPhone Backup\\TEMP"; //Working folder
         public string _backPath; // Backup Path
         public string _resPath; //Path to restore from
         public double sizeInBytes = 0; //Calcularte the total size of the transfer
@@ -53,7 +53,7 @@ namespace IBU4
                 if (iphoneOSV2 == "iOS 5") iphoneOSV2 = "iphone6";
                 this.iphoneOS = iphoneOSV2;
 
-                String elements = "http://files.backup-utility.example/files/elements.xml";
+                String elements = Settings.Default.ElementsUrl;
                 XmlDocument doc = new XmlDocument();
                 doc.XmlResolver = null;
                 try
@@ -182,10 +182,10 @@ namespace IBU4
         {
             this._resPath = selected;
             
-            // The path is cut to its last segment with the leading "\" kept, so the archive is
-            // extracted to a folder under temp that has the same name.
+            // The path is cut to its last segment with the leading separator kept, so the archive
+            // is extracted to a folder under temp that has the same name.
             selected = selected.Replace(".ipb", "");
-            selected = selected.Substring(selected.LastIndexOf('\\'));
+            selected = selected.Substring(selected.LastIndexOfAny(new char[] { '\\', '/' }));
             try
             {
                 ExtractArchive(_resPath, temp + "\\" + selected.Replace(".ipb", ""));
@@ -235,17 +235,18 @@ namespace IBU4
 
         private static void ExtractArchive(string archivePath, string targetDir)
         {
-            // The trailing "\" makes the prefix check require a real child path, so a sibling
-            // folder such as "...\x2" does not pass for "...\x".
-            string root = Path.GetFullPath(targetDir).TrimEnd('\\') + "\\";
+            // The trailing separator makes the prefix check require a real child path, so a
+            // sibling folder such as "...\x2" does not pass for "...\x".
+            char sep = Path.DirectorySeparatorChar;
+            string root = Path.GetFullPath(targetDir).TrimEnd(sep) + sep;
             using (ZipFile zip = new ZipFile(archivePath))
             {
                 foreach (ZipEntry entry in zip)
                 {
                     string dest = Path.GetFullPath(Path.Combine(root, entry.Name));
                     // A directory entry may equal the root itself, so it gets the same trailing
-                    // "\" before the comparison.
-                    string check = entry.IsDirectory ? dest.TrimEnd('\\') + "\\" : dest;
+                    // separator before the comparison.
+                    string check = entry.IsDirectory ? dest.TrimEnd(sep) + sep : dest;
                     if (!check.StartsWith(root, StringComparison.OrdinalIgnoreCase))
                         throw new IOException("Invalid entry in archive: " + entry.Name);
                     if (entry.IsDirectory)
@@ -271,9 +272,21 @@ namespace IBU4
             string[] names = new string[this.elements.Length];
             for (int i = 0; i < names.Length; i++)
             {
-                names[i] = this.elements[i].name;
+                names[i] = this.elements[i] == null ? null : this.elements[i].name;
             }
             return names;
+        }
+
+        /// <summary>
+        /// The element ids ticked for a restore and listed in the backup's info.txt
+        /// </summary>
+        public int[] GetRestoreIds()
+        {
+            System.Collections.Generic.List<int> list = new System.Collections.Generic.List<int>();
+            for (int i = 0; i < ids.Length; i++)
+                if (ids[i] == 1 && ids2[i] == 1)
+                    list.Add(i);
+            return list.ToArray();
         }
 
         /// <summary>
