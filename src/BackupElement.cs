@@ -42,9 +42,12 @@ namespace IBU4
             SSHConnect.Put(resPath + "\\" + FileName, this.path, IsFolder);
         }
 
+        /// <summary>
+        /// Bytes of the item on the iPhone, 0 if it is not there
+        /// </summary>
         public double Size(SSHConnect SSHConnect)
         {
-            return SSHConnect.Size(this.path);
+            return SSHConnect.exists(this.path) ? SSHConnect.Size(this.path) : 0;
         }
 
         /// <summary>
