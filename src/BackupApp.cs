@@ -85,8 +85,8 @@ namespace IBU4
 
                 foreach (XmlNode node in doc.SelectNodes("AppleOS/" + iphoneOSV2 + "/element"))
                 {
-                    // An id at or above count + 20 throws here, and the outer catch then only
-                    // shows a message, leaving the object partly built.
+                    // An id at or above count + 20 throws here, and the outer catch then shows a
+                    // message and marks the object cancelled, as it is only partly built.
                     this.elements[Convert.ToInt32(node.SelectSingleNode("id").InnerText)]
                         = new BackupElement(node);
                 }
@@ -94,6 +94,7 @@ namespace IBU4
             catch (Exception ex)
             {
                 MessageBox.Show(ex.Message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                _cancelled = true;
             }
         }
 
@@ -194,6 +195,7 @@ namespace IBU4
                 ids2 = new int[22];
                 TextReader tr = new StreamReader(temp + "\\" + selected.Replace(".ipb", "") + "\\info.txt");
                 string infoFromFile = tr.ReadToEnd();
+                tr.Close();
                 if (infoFromFile.Contains("|0|")) ids2[0] = 1;
                 if (infoFromFile.Contains("|1|"))
                 {
@@ -460,10 +462,10 @@ namespace IBU4
             {
                 try
                 {
-                    // The extra copy is read from _backPath with any "\TEMP" part removed;
-                    // File.Copy throws if the chosen target already exists, since the dialog does
-                    // not ask about overwriting.
-                    File.Copy(_backPath.Replace("\\TEMP", "") + ".ipb", sfdSaveToPc.FileName);
+                    // The extra copy is read from the file Zipit saved last; File.Copy throws if
+                    // the chosen target already exists, since the dialog does not ask about
+                    // overwriting.
+                    File.Copy(Settings.Default.LastBackup, sfdSaveToPc.FileName);
                 }
                 catch (Exception ex)
                 {
@@ -496,7 +498,7 @@ namespace IBU4
 
         public bool ipOK(string ip)
         {
-            Regex RegCheck = new Regex("^[0-9]{1,3}[.]{1}[0-9]{1,3}[.]{1}[0-9]{1,3}[.]{1}[0-9]{1,3}$");
+            Regex RegCheck = new Regex("^((25[0-5]|2[0-4][0-9]|[01]?[0-9]{1,2})[.]){3}(25[0-5]|2[0-4][0-9]|[01]?[0-9]{1,2})$");
             if (RegCheck.IsMatch(ip) && ip != "0.0.0.0")
                 return true;
             return false;

@@ -145,6 +145,8 @@ namespace IBU4
         {
             app = new BackupApp();
             SSHConnect = null;
+            if (app._cancelled) //the list could not be loaded, and BackupApp has said so
+                return;
             if (!app.ipOK(tbIP.Text))
             {
                 app.ShowError("Wrong IP address", "Please type the iPhone's IP address.", "100");

@@ -82,6 +82,14 @@ namespace IBU4.Tests
         }
 
         [Fact]
+        public void GetNamesGivesTheNameOfEachIdAndNullForIdsNotInTheList()
+        {
+            string[] names = NewApp().GetNames();
+            Assert.Equal("Safari bookmarks", names[9]);
+            Assert.Null(names[10]);
+        }
+
+        [Fact]
         public void IpOKTakesOnlyFourNumbersThatAreNotAllZero()
         {
             BackupApp app = NewApp();
