@@ -53,7 +53,7 @@ namespace IBU4
                 if (iphoneOSV2 == "iOS 5") iphoneOSV2 = "iphone6";
                 this.iphoneOS = iphoneOSV2;
 
-                String elements = Settings.Default.ElementsUrl;
+                String elementsUrl = Settings.Default.ElementsUrl;
                 XmlDocument doc = new XmlDocument();
                 doc.XmlResolver = null;
                 try
@@ -63,7 +63,7 @@ namespace IBU4
                     // external entities.
                     readerSettings.DtdProcessing = DtdProcessing.Ignore;
                     readerSettings.XmlResolver = null;
-                    using (XmlReader reader = XmlReader.Create(elements, readerSettings))
+                    using (XmlReader reader = XmlReader.Create(elementsUrl, readerSettings))
                     {
                         doc.Load(reader);
                     }
@@ -123,11 +123,11 @@ namespace IBU4
                         }
                         else
                         {
-                            string msg = "File wasn't found";
-                            string captoin1 = "Cannot locate the file " + this.elements[i].name + " on the path: " + this.elements[i].path +
+                            string caption = "File wasn't found";
+                            string message = "Cannot locate the file " + this.elements[i].name + " on the path: " + this.elements[i].path +
                                 "\nso this file will NOT be backed up!\n\nPlease make sure that this file does exist and that the iPhone OS" +
                                 " on the settings panel is correct.";
-                            ShowMessage(msg, captoin1);
+                            ShowMessage(caption, message);
                         }
                     }
                 }
@@ -148,16 +148,16 @@ namespace IBU4
                     {
                         // Ownership and mode are set on the folder itself first, then applied
                         // recursively to its contents.
-                        elements[i].nonRecInnOwnMoad(SSHConnect, true, true);
-                        elements[i].recInnOwnerMod(elements[i].path, SSHConnect, true, false);
+                        elements[i].SetOwnerMode(SSHConnect, true, true);
+                        elements[i].SetOwnerModeRecursive(elements[i].path, SSHConnect, true, false);
                     }
                     // Id 19 is the one element that gets the recursive pass with the last flag set
                     // to true.
                     if (i == 19)
-                        elements[i].recInnOwnerMod(elements[i].path, SSHConnect, true, true);
+                        elements[i].SetOwnerModeRecursive(elements[i].path, SSHConnect, true, true);
                     if (i == 4)
                     {
-                        elements[i].recInnOwnerMod(elements[i].path, SSHConnect, true, false);
+                        elements[i].SetOwnerModeRecursive(elements[i].path, SSHConnect, true, false);
                         try
                         {
                             // A failure to change this mode is ignored so the rest of the restore
@@ -351,7 +351,7 @@ namespace IBU4
             
             foreach (FileInfo file in dirInfo.GetFiles())
             {
-                if ((firstLevel && !filenameexsists(file.Name, items)))
+                if (firstLevel && !fileNameExists(file.Name, items))
                     continue;
                 
                 sizeInBytes += file.Length;
@@ -360,7 +360,7 @@ namespace IBU4
             {
                 foreach (DirectoryInfo subDirInfo in dirInfo.GetDirectories())
                 {
-                    if ((firstLevel && !filenameexsists(subDirInfo.Name, items)))
+                    if (firstLevel && !fileNameExists(subDirInfo.Name, items))
                         continue;
                     
                     RestoreSize(subDirInfo.FullName, items, deep, false);
@@ -373,7 +373,7 @@ namespace IBU4
         /// <summary>
         /// items holds element ids; each one must index a non-null element.
         /// </summary>
-        public bool filenameexsists(string name, int[] items)
+        public bool fileNameExists(string name, int[] items)
         {
             foreach (int i in items)
             {

@@ -53,7 +53,7 @@ namespace IBU4
         /// <summary>
         /// Sets owner mobile:mobile and/or mode 0755 on the item itself
         /// </summary>
-        public void nonRecInnOwnMoad(SSHConnect SSHConnect, bool owner, bool mode)
+        public void SetOwnerMode(SSHConnect SSHConnect, bool owner, bool mode)
         {
             if (owner) SSHConnect.Run("chown mobile:mobile '" + this.path + "'");
             if (mode) SSHConnect.ChangePer(this.path, "0755");
@@ -62,7 +62,7 @@ namespace IBU4
         /// <summary>
         /// Sets owner mobile:mobile and/or mode 0755 on everything under path
         /// </summary>
-        public void recInnOwnerMod(string path, SSHConnect SSHConnect, bool owner, bool mode)
+        public void SetOwnerModeRecursive(string path, SSHConnect SSHConnect, bool owner, bool mode)
         {
             if (owner) SSHConnect.Run("chown -R mobile:mobile '" + path + "'");
             if (mode) SSHConnect.Run("chmod -R 0755 '" + path + "'");
