@@ -73,9 +73,6 @@ namespace IBU4
                     // Any load failure, network or parse, surfaces as this single message.
                     throw new ApplicationException("Error:201 Cannot locate xml file.");
                 }
-                int noOfElements;
-
-                noOfElements = doc.SelectNodes("AppleOS/" + iphoneOSV2 + "/element").Count;
 
                 // The array is indexed by each element's id, not by its position in the list, so
                 // it is sized 20 slots beyond the element count; slots whose id is absent from the
@@ -411,9 +408,6 @@ namespace IBU4
                     File.Move(_backPath + ".ipb", ipbf + "\\" + dateAndTime + "(" + i.ToString() + ").ipb");
                     Settings.Default.LastBackup = (ipbf + "\\" + dateAndTime + "(" + i.ToString() + ").ipb");
                 }
-
-                fz = null;
-                file = null;
             }
             catch (Exception ex)
             {
